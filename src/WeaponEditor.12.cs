@@ -62,7 +62,7 @@ public partial class WeaponEditor : BaseUnityPlugin
    colors.pressedColor = new Color(0.075f, 0.19f, 0.285f, 1f);
    colors.selectedColor = new Color(0.075f, 0.19f, 0.285f, 1f);
    button.colors = colors;
-   button.onClick.AddListener(delegate () { SelectProjectilePickerCandidate(capturedIndex); });
+   button.onClick.AddListener(delegate () { SelectProjectileFromPicker(capturedIndex); });
    Text label = CreateLabel(item.transform, "Name", prefab.name, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero, 12, new Color(0.9f, 0.93f, 0.97f, 1f), TextAnchor.MiddleLeft);
    RectTransform labelRect = label.GetComponent<RectTransform>();
    labelRect.offsetMin = new Vector2(10f, 0f);
