@@ -46,6 +46,14 @@ namespace UnityEngine
             SceneManager.ResetScenes();
         }
 
+        /// <summary>Quits the application: OnApplicationQuit on every behaviour, then every object is destroyed (OnDestroy) and the engine reset.</summary>
+        public static void Quit()
+        {
+            foreach (MonoBehaviour b in behaviours.ToArray()) if (!b.destroyed && b.awoken) Send(b, "OnApplicationQuit");
+            foreach (Object o in objects.ToArray()) if (o is GameObject && !o.destroyed && ((GameObject)o).transform.parentT == null) DestroyNow(o);
+            Reset();
+        }
+
         /// <summary>One frame: Start and Update on live behaviours, coroutines, then the frame's destroys.</summary>
         public static void Frame()
         {
