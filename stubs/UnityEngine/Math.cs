@@ -129,7 +129,7 @@ namespace UnityEngine
             }
         }
 
-        private static float Wrap(float a) { a %= 360f; if (a < 0f) a += 360f; if (a >= 359.9999f) a = 0f; return a; }
+        private static float Wrap(float a) { a %= 360f; if (a < 0f) a += 360f; if (a >= 359.9999f) a = 0f; return a + 0f; }
 
         public static Quaternion FromToRotation(Vector3 from, Vector3 to)
         {

@@ -111,6 +111,7 @@ namespace UnityEngine
         public int sortingOrder;
         public bool overrideSorting;
         public bool pixelPerfect;
+        internal override void OnAdded() { if (!(gameObject.transform is RectTransform)) gameObject.AddComponent<RectTransform>(); }
         public static void ForceUpdateCanvases() { }
     }
 
