@@ -154,30 +154,7 @@ public partial class WeaponEditor : BaseUnityPlugin
    // UpdateWeaponListSelection reads both after the build.
    visibleWeaponCandidateIndices.Add(index);
    // Rows are named after the candidate index, not the row number, unlike the projectile picker.
-   GameObject item = new GameObject("WeaponItem_" + index.ToString());
-   item.transform.SetParent(weaponListContent, false);
-   RectTransform itemRect = item.AddComponent<RectTransform>();
-   itemRect.anchorMin = new Vector2(0f, 1f);
-   itemRect.anchorMax = new Vector2(1f, 1f);
-   itemRect.pivot = new Vector2(0.5f, 1f);
-   itemRect.anchoredPosition = new Vector2(0f, -5f - row * 47f);
-   itemRect.sizeDelta = new Vector2(-10f, 42f);
-   Image background = item.AddComponent<Image>();
-   background.color = new Color(0.047f, 0.057f, 0.073f, 1f);
-   ApplyRoundedCorners(background);
-   Button button = item.AddComponent<Button>();
-   button.targetGraphic = background;
-   ColorBlock colors = button.colors;
-   colors.normalColor = background.color;
-   colors.highlightedColor = new Color(0.075f, 0.088f, 0.11f, 1f);
-   colors.pressedColor = new Color(0.055f, 0.12f, 0.18f, 1f);
-   colors.selectedColor = new Color(0.045f, 0.145f, 0.225f, 1f);
-   button.colors = colors;
-   Text label = CreateLabel(item.transform, "WeaponName", displayName, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero, 14, new Color(0.9f, 0.93f, 0.97f, 1f), TextAnchor.MiddleLeft);
-   RectTransform labelRect = label.GetComponent<RectTransform>();
-   labelRect.offsetMin = new Vector2(12f, 0f);
-   labelRect.offsetMax = new Vector2(-8f, 0f);
-   button.onClick.AddListener(delegate () { SelectWeaponCandidate(index); });
+   Button button = CreateWeaponListRow("WeaponItem_" + index.ToString(), displayName, row, delegate () { SelectWeaponCandidate(index); });
    weaponListButtons.Add(button);
    if ((row + 1) % 40 == 0) yield return null;
    if (editorCanvas == null || weaponListContent == null)
@@ -189,15 +166,7 @@ public partial class WeaponEditor : BaseUnityPlugin
 
   if (shown == 0)
   {
-   GameObject message = new GameObject("NoWeaponSearchResults");
-   message.transform.SetParent(weaponListContent, false);
-   RectTransform messageRect = message.AddComponent<RectTransform>();
-   messageRect.anchorMin = new Vector2(0.5f, 1f);
-   messageRect.anchorMax = new Vector2(0.5f, 1f);
-   messageRect.pivot = new Vector2(0.5f, 1f);
-   messageRect.anchoredPosition = new Vector2(0f, -12f);
-   messageRect.sizeDelta = new Vector2(230f, 44f);
-   CreateLabel(message.transform, "Message", string.IsNullOrEmpty(search) ? "No weapons loaded" : "No matching weapons", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero, 12, new Color(0.62f, 0.67f, 0.75f), TextAnchor.MiddleCenter);
+   CreateWeaponListMessage(string.IsNullOrEmpty(search) ? "No weapons loaded" : "No matching weapons");
   }
   else if (matches.Count > shown)
   {
@@ -223,6 +192,49 @@ public partial class WeaponEditor : BaseUnityPlugin
   // Runs only after every row exists, so the current selection is highlighted on the new buttons.
   UpdateWeaponListSelection();
   weaponListBuildRoutine = null;
+ }
+
+ // one list row, laid out by its row number; the saved-weapon list uses it too
+ private Button CreateWeaponListRow(string objectName, string displayName, int row, UnityEngine.Events.UnityAction onClick)
+ {
+  GameObject item = new GameObject(objectName);
+  item.transform.SetParent(weaponListContent, false);
+  RectTransform itemRect = item.AddComponent<RectTransform>();
+  itemRect.anchorMin = new Vector2(0f, 1f);
+  itemRect.anchorMax = new Vector2(1f, 1f);
+  itemRect.pivot = new Vector2(0.5f, 1f);
+  itemRect.anchoredPosition = new Vector2(0f, -5f - row * 47f);
+  itemRect.sizeDelta = new Vector2(-10f, 42f);
+  Image background = item.AddComponent<Image>();
+  background.color = new Color(0.047f, 0.057f, 0.073f, 1f);
+  ApplyRoundedCorners(background);
+  Button button = item.AddComponent<Button>();
+  button.targetGraphic = background;
+  ColorBlock colors = button.colors;
+  colors.normalColor = background.color;
+  colors.highlightedColor = new Color(0.075f, 0.088f, 0.11f, 1f);
+  colors.pressedColor = new Color(0.055f, 0.12f, 0.18f, 1f);
+  colors.selectedColor = new Color(0.045f, 0.145f, 0.225f, 1f);
+  button.colors = colors;
+  Text label = CreateLabel(item.transform, "WeaponName", displayName, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero, 14, new Color(0.9f, 0.93f, 0.97f, 1f), TextAnchor.MiddleLeft);
+  RectTransform labelRect = label.GetComponent<RectTransform>();
+  labelRect.offsetMin = new Vector2(12f, 0f);
+  labelRect.offsetMax = new Vector2(-8f, 0f);
+  button.onClick.AddListener(onClick);
+  return button;
+ }
+
+ private void CreateWeaponListMessage(string text)
+ {
+  GameObject message = new GameObject("NoWeaponSearchResults");
+  message.transform.SetParent(weaponListContent, false);
+  RectTransform messageRect = message.AddComponent<RectTransform>();
+  messageRect.anchorMin = new Vector2(0.5f, 1f);
+  messageRect.anchorMax = new Vector2(0.5f, 1f);
+  messageRect.pivot = new Vector2(0.5f, 1f);
+  messageRect.anchoredPosition = new Vector2(0f, -12f);
+  messageRect.sizeDelta = new Vector2(230f, 44f);
+  CreateLabel(message.transform, "Message", text, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero, 12, new Color(0.62f, 0.67f, 0.75f), TextAnchor.MiddleCenter);
  }
 }
 

@@ -230,21 +230,6 @@ public partial class WeaponEditor : BaseUnityPlugin
         previewTextureHeight = height;
     }
 
-    private void BuildSavedWeaponListRows(string search)
-    {
-        throw new NotImplementedException("Saving weapons");
-    }
-
-    private void SaveCurrentWeapon()
-    {
-        throw new NotImplementedException("Saving weapons");
-    }
-
-    private void DeleteSelectedSavedWeapon()
-    {
-        throw new NotImplementedException("Saving weapons");
-    }
-
     private void AddFieldButton(RectTransform parent, string label, UnityEngine.Events.UnityAction action, Color normalColor, Color textColor, int fontSize)
     {
         throw new NotImplementedException("Effects, projectiles and battle");
