@@ -8,6 +8,8 @@ using UnityEngine.UI;
 
 public partial class WeaponEditor : BaseUnityPlugin
 {
+    private int prefabPickerRowCount;
+
     private GameObject FindWeaponRoot(GameObject candidate)
     {
         for (Transform t = candidate != null ? candidate.transform : null; t != null; t = t.parent)
@@ -230,44 +232,90 @@ public partial class WeaponEditor : BaseUnityPlugin
         previewTextureHeight = height;
     }
 
+    /// <summary>
+    /// One picker row under the rows already added in this build. Every build scans
+    /// (ScanPrefabPickerRoot) before its first row, and the scan starts the row count again.
+    /// </summary>
     private void AddFieldButton(RectTransform parent, string label, UnityEngine.Events.UnityAction action, Color normalColor, Color textColor, int fontSize)
     {
-        throw new NotImplementedException("Effects, projectiles and battle");
+        if (parent == null) return;
+        string objectName = "PrefabChoice_" + label;
+        CreateButton(parent, objectName, label, new Vector2(0.5f, 1f), new Vector2(0f, 28f), action, normalColor, textColor);
+        Transform row = parent.GetChild(parent.childCount - 1);
+        RectTransform rowRect = (RectTransform)row;
+        rowRect.anchorMin = new Vector2(0f, 1f);
+        rowRect.anchorMax = new Vector2(1f, 1f);
+        rowRect.pivot = new Vector2(0.5f, 1f);
+        rowRect.anchoredPosition = new Vector2(0f, -4f - prefabPickerRowCount * 32f);
+        rowRect.sizeDelta = new Vector2(-12f, 28f);
+        Text text = row.GetComponentInChildren<Text>(true);
+        if (text != null) { text.resizeTextForBestFit = false; text.fontSize = fontSize; }
+        prefabPickerRowCount++;
+        parent.sizeDelta = new Vector2(parent.sizeDelta.x, 8f + prefabPickerRowCount * 32f);
     }
 
     private int FitButtonTextSize(string label, int maxCharacters)
     {
-        throw new NotImplementedException("Effects, projectiles and battle");
+        int length = string.IsNullOrEmpty(label) ? 0 : label.Length;
+        if (length <= maxCharacters) return 14;
+        return Mathf.Max(8, Mathf.RoundToInt(14f * maxCharacters / length));
     }
 
+    /// <summary>The VFX bundle's other prefab folders, beside the images folder scanned first.</summary>
     private List<string> BuildPrefabPickerPaths(bool explosions)
     {
-        throw new NotImplementedException("Effects, projectiles and battle");
+        const string bundlePrefabs = @"CSGO_VFX_-_ULTIMATE_BUNDLE_1.5.2\Prefab";
+        return new List<string> { bundlePrefabs + @"\_OptimizedVFX", bundlePrefabs };
     }
 
+    /// <summary>A loaded object by a backslash path: a root object, then a child of each part before.</summary>
     private Transform FindChildRecursive(string path)
     {
-        throw new NotImplementedException("Effects, projectiles and battle");
+        if (string.IsNullOrWhiteSpace(path)) return null;
+        string[] parts = path.Split('\\');
+        Transform current = null;
+        foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>())
+            if (go != null && go.transform.parent == null && go.name == parts[0]) { current = go.transform; break; }
+        for (int i = 1; i < parts.Length && current != null; i++)
+        {
+            Transform next = null;
+            for (int c = 0; c < current.childCount && next == null; c++) if (current.GetChild(c).name == parts[i]) next = current.GetChild(c);
+            current = next;
+        }
+        return current;
     }
 
     private IEnumerator ScanPrefabPickerRoot(Transform root, bool showExplosionPrefabs, string query, bool rootIntentedForExplosion, HashSet<string> seen)
     {
-        throw new NotImplementedException("Effects, projectiles and battle");
+        prefabPickerRowCount = 0;
+        int walked = 0;
+        foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
+        {
+            if (prefabPickerCandidates.Count >= 1000) yield break;
+            GameObject candidate = t.gameObject;
+            bool skill = IsSkillPrefab(candidate);
+            bool counts = showExplosionPrefabs
+                ? skill || (rootIntentedForExplosion && GetComponentByTypeName(candidate, "Explosion") != null)
+                : !skill && HasVisualEffect(candidate);
+            if (counts && MatchesPrefabPickerQuery(candidate, query) && seen.Add(BuildStableTransformPath(t))) prefabPickerCandidates.Add(candidate);
+            if (++walked % 50 == 0) yield return null;
+        }
     }
 
     private bool MatchesPrefabPickerQuery(GameObject prefab, string query)
     {
-        throw new NotImplementedException("Effects, projectiles and battle");
+        return string.IsNullOrWhiteSpace(query) || (prefab != null && prefab.name.IndexOf(query.Trim(), StringComparison.OrdinalIgnoreCase) >= 0);
     }
 
     private string BuildStableTransformPath(Transform t)
     {
-        throw new NotImplementedException("Effects, projectiles and battle");
+        return GetModelPartHierarchyPath(t != null ? t.gameObject : null);
     }
 
+    // Nothing records a picker state to restore.
     private bool ShouldRestorePickerPrefab(string path, Transform t)
     {
-        throw new NotImplementedException("Effects, projectiles and battle");
+        return false;
     }
 
     private IEnumerator BuildModelPartPickerRowsIncremental(int buildVersion)

@@ -86,12 +86,15 @@ public partial class WeaponEditor : BaseUnityPlugin
             GameObject prefab = allObject[i];
             if (prefab == null || !prefab.activeInHierarchy == false)
                 continue;
+            // Weapons are in neither list, as in ScanPrefabCatalogs.
+            if (GetComponentByTypeNameInChildren(prefab, "WeaponItem") != null)
+                continue;
             // The component type test splits objects into two disjoint lists: with explosions
-            // shown only ability or skill objects pass, otherwise only objects without them.
+            // shown only ability or skill objects pass, otherwise only visual effects without them.
             bool skillPrefab = IsSkillPrefab(prefab);
             if (showExplosionPrefabs && !skillPrefab)
                 continue;
-            if (!showExplosionPrefabs && skillPrefab)
+            if (!showExplosionPrefabs && (skillPrefab || !HasVisualEffect(prefab)))
                 continue;
             if (!MatchesPrefabPickerQuery(prefab, normalizedQuery))
                 continue;

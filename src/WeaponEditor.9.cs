@@ -157,12 +157,14 @@ public partial class WeaponEditor : BaseUnityPlugin
     }
 
     /// <summary>
-    /// Because the input is normalised first, invalid text parses as white and still returns true.
+    /// Invalid text normalises to white, so it returns false unless the text itself is white.
     /// </summary>
     bool TryParseHexColor(string value, out Color color)
     {
         color = Color.white;
         string normalized = NormalizeHexColor(value);
+        string typed = (value ?? string.Empty).Trim().TrimStart('#');
+        if (normalized == "FFFFFF" && !string.Equals(typed, "FFF", StringComparison.OrdinalIgnoreCase) && !string.Equals(typed, "FFFFFF", StringComparison.OrdinalIgnoreCase)) return false;
         byte r;
         byte g;
         byte b;
