@@ -239,19 +239,22 @@ public partial class WeaponEditor : BaseUnityPlugin
     private void AddFieldButton(RectTransform parent, string label, UnityEngine.Events.UnityAction action, Color normalColor, Color textColor, int fontSize)
     {
         if (parent == null) return;
-        string objectName = "PrefabChoice_" + label;
+        Text text = CreatePickerRow(parent, "PrefabChoice_" + label, label, prefabPickerRowCount++, action, normalColor, textColor).GetComponentInChildren<Text>(true);
+        if (text != null) { text.resizeTextForBestFit = false; text.fontSize = fontSize; }
+    }
+
+    /// <summary>A picker row button stacked at that row number; the parent grows to hold it.</summary>
+    private RectTransform CreatePickerRow(RectTransform parent, string objectName, string label, int row, UnityEngine.Events.UnityAction action, Color normalColor, Color textColor)
+    {
         CreateButton(parent, objectName, label, new Vector2(0.5f, 1f), new Vector2(0f, 28f), action, normalColor, textColor);
-        Transform row = parent.GetChild(parent.childCount - 1);
-        RectTransform rowRect = (RectTransform)row;
+        RectTransform rowRect = (RectTransform)parent.GetChild(parent.childCount - 1);
         rowRect.anchorMin = new Vector2(0f, 1f);
         rowRect.anchorMax = new Vector2(1f, 1f);
         rowRect.pivot = new Vector2(0.5f, 1f);
-        rowRect.anchoredPosition = new Vector2(0f, -4f - prefabPickerRowCount * 32f);
+        rowRect.anchoredPosition = new Vector2(0f, -4f - row * 32f);
         rowRect.sizeDelta = new Vector2(-12f, 28f);
-        Text text = row.GetComponentInChildren<Text>(true);
-        if (text != null) { text.resizeTextForBestFit = false; text.fontSize = fontSize; }
-        prefabPickerRowCount++;
-        parent.sizeDelta = new Vector2(parent.sizeDelta.x, 8f + prefabPickerRowCount * 32f);
+        parent.sizeDelta = new Vector2(parent.sizeDelta.x, 8f + (row + 1) * 32f);
+        return rowRect;
     }
 
     private int FitButtonTextSize(string label, int maxCharacters)
@@ -320,6 +323,33 @@ public partial class WeaponEditor : BaseUnityPlugin
 
     private IEnumerator BuildModelPartPickerRowsIncremental(int buildVersion)
     {
-        throw new NotImplementedException("Model parts, gizmo, orbit and Color Lab");
+        if (modelPartPickerContent == null || modelPartPickerContentRect == null) { modelPartPickerRowsRoutine = null; yield break; }
+        for (int i = modelPartPickerContent.childCount - 1; i >= 0; i--) Destroy(modelPartPickerContent.GetChild(i).gameObject);
+        modelPartPickerContentRect.sizeDelta = new Vector2(modelPartPickerContentRect.sizeDelta.x, 0f);
+
+        string query = modelPartPickerSearchInput != null ? modelPartPickerSearchInput.text : string.Empty;
+        List<GameObject> matches = new List<GameObject>();
+        foreach (GameObject candidate in modelPartCandidates)
+        {
+            string terms;
+            if (candidate != null && modelPartCandidateSearchTerms.TryGetValue(candidate.GetInstanceID(), out terms) && ModelPartSearchMatches(terms, query)) matches.Add(candidate);
+        }
+
+        int shown = Math.Min(matches.Count, MaxVisibleModelPartRows);
+        for (int row = 0; row < shown; row++)
+        {
+            GameObject candidate = matches[row];
+            string label;
+            if (!modelPartCandidateLabels.TryGetValue(candidate.GetInstanceID(), out label)) label = GetModelPartDisplayName(candidate);
+            CreatePickerRow(modelPartPickerContentRect, "ModelPartChoice_" + row, label, row, delegate { AttachModelPart(candidate); }, default(Color), default(Color));
+            if ((row + 1) % 40 == 0)
+            {
+                yield return null;
+                if (buildVersion != modelPartPickerBuildVersion || modelPartPickerBackdrop == null) yield break;
+            }
+        }
+
+        if (modelPartPickerCountLabel != null) modelPartPickerCountLabel.text = shown == 0 ? "No mesh parts match" : "Showing " + shown + " of " + matches.Count + " mesh parts";
+        modelPartPickerRowsRoutine = null;
     }
 }

@@ -40,7 +40,7 @@ public static class GameContent
             sword.AddComponent<CollisionWeapon>().damage = 60f;
 
             GameObject hammer = Weapon("Weapon_Hammer", "Hammer");
-            Part(hammer, "Shaft", "HammerShaft", new Vector3(0.08f, 1.2f, 0.08f), Vector3.zero, wood);
+            Part(hammer, "Shaft", "HammerShaft", new Vector3(0.08f, 1.2f, 0.08f), Vector3.zero, wood, new Material(Shader.Find("Unlit/Texture")) { name = "Runes" });
             GameObject head = new GameObject("HammerHead");
             head.transform.SetParent(hammer.transform, false);
             head.transform.localPosition = new Vector3(0f, 0.65f, 0f);
@@ -54,6 +54,9 @@ public static class GameContent
             GameObject crossbow = Weapon("Weapon_Crossbow", "Crossbow");
             Part(crossbow, "Stock", "CrossbowStock", new Vector3(0.1f, 0.1f, 0.8f), Vector3.zero, wood);
             GameObject winch = Part(crossbow, "Winch", "CrossbowWinch", new Vector3(0.15f, 0.15f, 0.1f), new Vector3(0f, 0f, -0.3f), iron);
+            Mesh limb = NewMesh("CrossbowLimb", new Vector3(0.4f, 0.05f, 0.05f));
+            foreach (float side in new[] { -0.25f, 0.25f })
+                Part(crossbow, side < 0f ? "LimbL" : "LimbR", "CrossbowLimb", Vector3.one, new Vector3(side, 0f, 0.35f), steel).GetComponent<MeshFilter>().sharedMesh = limb;
             Ranged(crossbow, bolt, 2f);
             RangeWeaponWindUp windUp = crossbow.AddComponent<RangeWeaponWindUp>();
             windUp.fireRateCurve = new AnimationCurve(new Keyframe(0f, 0.2f), new Keyframe(1f, 1f));

@@ -19,6 +19,7 @@ namespace UnityEngine
             { "Unlit/Color", new[] { "_Color" } },
             { "Sprites/Default", new[] { "_Color" } },
             { "Particles/Standard Unlit", new[] { "_TintColor" } },
+            { "Unlit/Texture", new[] { "_MainTex" } },
         };
         private static readonly Dictionary<string, Shader> cache = new Dictionary<string, Shader>();
 
@@ -287,22 +288,30 @@ namespace UnityEngine
             Bounds b = WorldBounds();
             return b.IntersectRay(ray, out distance);
         }
-        internal virtual Bounds WorldBounds() { return new Bounds(transform.position, lossyAbs(Vector3.one)); }
-        protected Vector3 lossyAbs(Vector3 size) { Vector3 s = transform.lossyScale; return new Vector3(Mathf.Abs(s.x * size.x), Mathf.Abs(s.y * size.y), Mathf.Abs(s.z * size.z)); }
+        internal virtual Bounds WorldBounds() { return BoxToWorld(Vector3.zero, Vector3.one); }
+
+        /// <summary>The world bounds of a local box, its corners carried through the transform.</summary>
+        protected Bounds BoxToWorld(Vector3 center, Vector3 size)
+        {
+            Bounds world = new Bounds(transform.TransformPoint(center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                world.Encapsulate(transform.TransformPoint(center + Vector3.Scale(size * 0.5f, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+            return world;
+        }
     }
 
     public class BoxCollider : Collider
     {
         public Vector3 center = Vector3.zero;
         public Vector3 size = Vector3.one;
-        internal override Bounds WorldBounds() { return new Bounds(transform.TransformPoint(center), lossyAbs(size)); }
+        internal override Bounds WorldBounds() { return BoxToWorld(center, size); }
     }
 
     public class CapsuleCollider : Collider
     {
         public float radius = 0.5f;
         public float height = 2f;
-        internal override Bounds WorldBounds() { return new Bounds(transform.position, lossyAbs(new Vector3(radius * 2f, height, radius * 2f))); }
+        internal override Bounds WorldBounds() { return BoxToWorld(Vector3.zero, new Vector3(radius * 2f, height, radius * 2f)); }
     }
 
     public class SphereCollider : Collider

@@ -51,6 +51,14 @@ public sealed class GameSession : IDisposable
         return Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
     }
 
+    /// <summary>A config file of Base64 JSON lines, decoded.</summary>
+    public string Decoded(string fileName)
+    {
+        string path = Path.Combine(ConfigFolder, fileName);
+        if (!File.Exists(path)) return string.Empty;
+        return string.Join("\n", File.ReadAllLines(path).Select(line => Encoding.UTF8.GetString(Convert.FromBase64String(line))));
+    }
+
     public static int Count(string text, string part)
     {
         return text.Split('\n').Count(line => line.Contains(part));
