@@ -281,7 +281,6 @@ namespace UnityEngine
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
     public sealed class WaitForSecondsRealtime : YieldInstruction { internal float seconds; public WaitForSecondsRealtime(float seconds) { this.seconds = seconds; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public sealed class Coroutine : YieldInstruction
     {
@@ -319,9 +318,7 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static float unscaledTime { get { return realtimeSinceStartup; } }
         public static int frameCount { get; internal set; }
-        public static float timeScale = 1f;
     }
 
     public static class Screen
@@ -355,7 +352,6 @@ namespace UnityEngine
         internal static void Reset() { pressed.Clear(); down.Clear(); Array.Clear(held, 0, 3); Array.Clear(wasHeld, 0, 3); Array.Clear(frameHeld, 0, 3); mousePosition = Vector3.zero; }
 
         public static bool GetKeyDown(KeyCode key) { return down.Contains(key); }
-        public static bool GetKey(KeyCode key) { return down.Contains(key); }
         public static bool GetMouseButton(int button) { return frameHeld[button]; }
         public static bool GetMouseButtonDown(int button) { return frameHeld[button] && !wasHeld[button]; }
         public static bool GetMouseButtonUp(int button) { return !frameHeld[button] && wasHeld[button]; }
@@ -433,8 +429,6 @@ namespace UnityEngine.SceneManagement
         internal int handle;
         internal string sceneName;
         public string name { get { return sceneName; } }
-        public int buildIndex { get { return handle; } }
-        public bool isLoaded { get { return IsValid(); } }
         public bool IsValid() { return handle > 0; }
         public GameObject[] GetRootGameObjects()
         {

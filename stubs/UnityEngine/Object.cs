@@ -32,7 +32,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) { return !IsNull(o); }
 
         public static void Destroy(Object o) { if (!IsNull(o)) Engine.pendingDestroy.Add(o); }
-        public static void Destroy(Object o, float delay) { Destroy(o); }
         public static void DestroyImmediate(Object o) { if (!IsNull(o)) Engine.DestroyNow(o); }
         public static void DontDestroyOnLoad(Object o)
         {
@@ -66,17 +65,6 @@ namespace UnityEngine
             var map = new Dictionary<Object, Object>();
             GameObject copy = Engine.CloneHierarchy(source, parent, worldPositionStays, map);
             return go != null ? (Object)copy : map[comp];
-        }
-
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            var list = new List<T>();
-            foreach (T o in Resources.FindObjectsOfTypeAll<T>())
-            {
-                GameObject go = o as GameObject ?? (o is Component ? ((Component)(Object)o).gameObject : null);
-                if (go != null && go.activeInHierarchy) list.Add(o);
-            }
-            return list.ToArray();
         }
     }
 
@@ -218,13 +206,9 @@ namespace UnityEngine
         [NonSerialized] internal bool started;
         public Coroutine StartCoroutine(IEnumerator routine) { return Engine.StartCoroutine(this, routine); }
         public void StopCoroutine(Coroutine routine) { if (!ReferenceEquals(routine, null)) routine.done = true; }
-        public void StopAllCoroutines() { foreach (Coroutine c in Engine.coroutines) if (c.owner == this) c.done = true; }
-        public static void print(object message) { Debug.Log(message); }
     }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public RequireComponent(Type t) { } }
 
     public class Transform : Component, IEnumerable
     {
@@ -262,7 +246,6 @@ namespace UnityEngine
             get { return parentT != null ? parentT.rotation * localRot : localRot; }
             set { localRot = parentT != null ? Quaternion.Inverse(parentT.rotation) * value : value; }
         }
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
         public Vector3 lossyScale { get { return parentT != null ? Vector3.Scale(parentT.lossyScale, localScl) : localScl; } }
         public Vector3 right { get { return rotation * Vector3.right; } }
         public Vector3 up { get { return rotation * Vector3.up; } }
@@ -280,7 +263,6 @@ namespace UnityEngine
             return new Vector3(Div(r.x, localScl.x), Div(r.y, localScl.y), Div(r.z, localScl.z));
         }
         private static float Div(float a, float b) { return Mathf.Abs(b) < 1e-12f ? 0f : a / b; }
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
         public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
 
         public Transform parent { get { return parentT; } set { SetParent(value, true); } }
@@ -295,7 +277,6 @@ namespace UnityEngine
             parentT.children.Insert(Mathf.Clamp(index, 0, parentT.children.Count), this);
         }
         public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
-        public void SetAsFirstSibling() { SetSiblingIndex(0); }
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
         public IEnumerator GetEnumerator() { return new List<Transform>(children).GetEnumerator(); }
 

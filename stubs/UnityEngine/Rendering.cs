@@ -76,7 +76,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
     public class Renderer : Component
@@ -88,7 +87,6 @@ namespace UnityEngine
         public bool receiveShadows = true;
 
         public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
-        public bool isVisible { get { return m_Enabled && gameObject.activeInHierarchy; } }
         public Material[] sharedMaterials { get { return (Material[])m_Materials.Clone(); } set { m_Materials = value != null ? (Material[])value.Clone() : new Material[0]; ownsInstances = false; } }
         public Material sharedMaterial { get { return m_Materials.Length > 0 ? m_Materials[0] : null; } set { sharedMaterials = new[] { value }; } }
 
@@ -150,11 +148,7 @@ namespace UnityEngine
 
     public class ParticleSystem : Component
     {
-        [NonSerialized] private bool playing;
-        public bool isPlaying { get { return playing; } }
-        public void Play() { Play(true); }
-        public void Play(bool withChildren) { playing = true; }
-        public void Stop() { playing = false; }
+        public void Play(bool withChildren) { }
     }
 
     [Serializable]
@@ -198,7 +192,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
         public void SetPixels(Color[] colors) { pixels = (Color[])colors.Clone(); }
         public void SetPixels32(Color32[] colors) { pixels = new Color[colors.Length]; for (int i = 0; i < colors.Length; i++) pixels[i] = colors[i]; }
-        public Color GetPixel(int x, int y) { return pixels[y * width + x]; }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
@@ -208,7 +201,6 @@ namespace UnityEngine
         public int depth;
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
         public bool IsCreated() { return created; }
-        public bool Create() { created = true; return true; }
         public void Release() { created = false; }
     }
 
@@ -232,14 +224,10 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float fieldOfView = 60f;
-        public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
         public int cullingMask = -1;
         public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
         public Color backgroundColor = Color.black;
-        public float depth;
         public RenderTexture targetTexture;
-        public bool orthographic;
 
         public float aspect { get { return targetTexture != null && targetTexture.height > 0 ? (float)targetTexture.width / targetTexture.height : (float)Screen.width / Screen.height; } }
         private float TanHalf { get { return Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad); } }
@@ -261,9 +249,6 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public LightType type = LightType.Point;
-        public float intensity = 1f;
-        public float range = 10f;
-        public Color color = Color.white;
         public int cullingMask = -1;
     }
 
@@ -272,8 +257,6 @@ namespace UnityEngine
         public Vector3 velocity;
         public Vector3 angularVelocity;
         public bool isKinematic;
-        public bool useGravity = true;
-        public float mass = 1f;
     }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }

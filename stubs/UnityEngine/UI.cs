@@ -109,18 +109,10 @@ namespace UnityEngine
     {
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder;
-        public bool overrideSorting;
-        public bool pixelPerfect;
         internal override void OnAdded() { if (!(gameObject.transform is RectTransform)) gameObject.AddComponent<RectTransform>(); }
         public static void ForceUpdateCanvases() { }
     }
 
-    public class CanvasGroup : Behaviour
-    {
-        public float alpha = 1f;
-        public bool interactable = true;
-        public bool blocksRaycasts = true;
-    }
 }
 
 namespace UnityEngine.Events
@@ -135,8 +127,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) { listeners.Add(call); }
-        public void RemoveListener(UnityAction call) { listeners.Remove(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
         public void Invoke() { foreach (UnityAction a in listeners.ToArray()) if (a != null) a(); }
     }
 
@@ -144,8 +134,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) { listeners.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { listeners.Remove(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
         public void Invoke(T0 arg) { foreach (UnityAction<T0> a in listeners.ToArray()) if (a != null) a(arg); }
     }
 }
@@ -168,8 +156,7 @@ namespace UnityEngine.EventSystems
         public int depth;
     }
 
-    public class BaseInputModule : UIBehaviour { }
-    public class StandaloneInputModule : BaseInputModule { }
+    public class StandaloneInputModule : UIBehaviour { }
 
     public class EventSystem : UIBehaviour
     {
@@ -187,7 +174,6 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        public GameObject currentSelectedGameObject { get { return selected; } }
         public void SetSelectedGameObject(GameObject go) { selected = go; }
 
         /// <summary>Every active raycast-target Graphic on an active canvas whose screen rect holds the point, topmost first.</summary>
@@ -217,10 +203,6 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public ScaleMode uiScaleMode;
-        public Vector2 referenceResolution = new Vector2(800f, 600f);
-        public float matchWidthOrHeight;
     }
 
     public class GraphicRaycaster : UIBehaviour { }
@@ -241,7 +223,6 @@ namespace UnityEngine.UI
         public Sprite sprite;
         public Type type;
         public float pixelsPerUnitMultiplier = 1f;
-        public bool preserveAspect;
     }
 
     public class RawImage : MaskableGraphic { public Texture texture; }
@@ -264,10 +245,9 @@ namespace UnityEngine.UI
     public struct ColorBlock
     {
         public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
         public static ColorBlock defaultColorBlock
         {
-            get { return new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = Color.white, colorMultiplier = 1f, fadeDuration = 0.1f }; }
+            get { return new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = Color.white }; }
         }
     }
 
@@ -278,7 +258,6 @@ namespace UnityEngine.UI
         public Transition transition = Transition.ColorTint;
         public Graphic targetGraphic;
         public ColorBlock colors = ColorBlock.defaultColorBlock;
-        public Image image { get { return targetGraphic as Image; } set { targetGraphic = value; } }
     }
 
     public class Button : Selectable
@@ -338,20 +317,18 @@ namespace UnityEngine.UI
         private float m_Min, m_Max = 1f, m_Value;
         private bool m_Whole;
 
-        public float minValue { get { return m_Min; } set { m_Min = value; Set(m_Value, true); } }
-        public float maxValue { get { return m_Max; } set { m_Max = value; Set(m_Value, true); } }
-        public bool wholeNumbers { get { return m_Whole; } set { m_Whole = value; Set(m_Value, true); } }
-        public float value { get { return m_Value; } set { Set(value, true); } }
-        public float normalizedValue { get { return Mathf.InverseLerp(m_Min, m_Max, m_Value); } set { value = Mathf.Lerp(m_Min, m_Max, value); } }
-        public void SetValueWithoutNotify(float input) { Set(input, false); }
+        public float minValue { get { return m_Min; } set { m_Min = value; Set(m_Value); } }
+        public float maxValue { get { return m_Max; } set { m_Max = value; Set(m_Value); } }
+        public bool wholeNumbers { get { return m_Whole; } set { m_Whole = value; Set(m_Value); } }
+        public float value { get { return m_Value; } set { Set(value); } }
 
-        private void Set(float input, bool notify)
+        private void Set(float input)
         {
             float v = Mathf.Clamp(input, m_Min, m_Max);
             if (m_Whole) v = Mathf.Round(v);
             if (v == m_Value) return;
             m_Value = v;
-            if (notify) onValueChanged.Invoke(v);
+            onValueChanged.Invoke(v);
         }
     }
 
@@ -360,24 +337,18 @@ namespace UnityEngine.UI
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         public RectTransform handleRect;
         public Direction direction;
-        public float value, size = 0.2f;
-        public int numberOfSteps;
     }
 
     public class ScrollRect : UIBehaviour
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
         public RectTransform content, viewport;
         public bool horizontal = true, vertical = true;
         public MovementType movementType = MovementType.Elastic;
         public float scrollSensitivity = 1f;
-        public Scrollbar verticalScrollbar, horizontalScrollbar;
-        public ScrollbarVisibility verticalScrollbarVisibility;
-        public float verticalScrollbarSpacing;
+        public Scrollbar verticalScrollbar;
         public Vector2 normalizedPosition = new Vector2(0f, 1f);
         public float verticalNormalizedPosition { get { return normalizedPosition.y; } set { normalizedPosition.y = value; } }
-        public float horizontalNormalizedPosition { get { return normalizedPosition.x; } set { normalizedPosition.x = value; } }
     }
 
     public class Mask : UIBehaviour { public bool showMaskGraphic = true; }
@@ -403,7 +374,6 @@ namespace UnityEngine.UI
         public bool childControlWidth, childControlHeight, childForceExpandWidth = true, childForceExpandHeight = true;
     }
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
     public class ContentSizeFitter : UIBehaviour
     {

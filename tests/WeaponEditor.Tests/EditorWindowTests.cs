@@ -4,7 +4,6 @@ using Xunit;
 
 public class EditorWindowTests
 {
-    private static GameObject Preview(string source) { return GameObject.Find("WeaponEditorPreviewModel_" + source); }
 
     [Fact]
     public void TheEditorOpensFromTheMenuOrF7AndClosesThreeWays()
@@ -38,7 +37,7 @@ public class EditorWindowTests
             string shown = game.Run("click WeaponItem_2", "screen");
             foreach (string part in new[] { "view WeaponPreviewImage: Stock @", "SelectedModelText: Name: Crossbow", "StatusText: Active (3/4)", "CooldownInput = 2", "ProjectileDamageInput = 45", "ProjectileSpeedInput = 40", "ProjectileGravityInput = 5", "ProjectileDragInput = 0.1" })
                 Assert.Contains(part, shown);
-            Assert.True(Preview("Weapon_Crossbow").transform.IsChildOf(GameObject.Find("WeaponEditorPreviewStage").transform));
+            Assert.True(GameSession.Preview("Weapon_Crossbow").transform.IsChildOf(GameObject.Find("WeaponEditorPreviewStage").transform));
             shown = game.Run("click WeaponItem_0", "screen");
             Assert.Contains("DamageInput = 60", shown);
             Assert.Contains("MeleeForceInput = 120", shown);
@@ -51,12 +50,12 @@ public class EditorWindowTests
         using (GameSession game = new GameSession())
         {
             game.Run("key F7", "click WeaponItem_0", "type DamageInput 75", "type CooldownInput 0.5", "click ApplyProperties");
-            Assert.Equal(75f, Preview("Weapon_Sword").GetComponent<CollisionWeapon>().damage);
-            Assert.Equal(0.5f, Preview("Weapon_Sword").GetComponent<MeleeWeapon>().internalCooldown);
+            Assert.Equal(75f, GameSession.Preview("Weapon_Sword").GetComponent<CollisionWeapon>().damage);
+            Assert.Equal(0.5f, GameSession.Preview("Weapon_Sword").GetComponent<MeleeWeapon>().internalCooldown);
             Assert.Contains("DamageInput = 60", game.Run("click ReloadProperties", "screen"));
 
             game.Run("click WeaponItem_2", "type DamageInput 50", "click ApplyProperties");
-            Assert.Equal(0f, Preview("Weapon_Crossbow").GetComponent<CollisionWeapon>().damage);
+            Assert.Equal(0f, GameSession.Preview("Weapon_Crossbow").GetComponent<CollisionWeapon>().damage);
         }
     }
 
@@ -66,8 +65,8 @@ public class EditorWindowTests
         using (GameSession game = new GameSession())
         {
             game.Run("key F7", "click WeaponItem_0", "type DamageInput 99999", "type CooldownInput 0", "click ApplyProperties");
-            Assert.Equal(10000f, Preview("Weapon_Sword").GetComponent<CollisionWeapon>().damage);
-            Assert.Equal(0.05f, Preview("Weapon_Sword").GetComponent<MeleeWeapon>().internalCooldown);
+            Assert.Equal(10000f, GameSession.Preview("Weapon_Sword").GetComponent<CollisionWeapon>().damage);
+            Assert.Equal(0.05f, GameSession.Preview("Weapon_Sword").GetComponent<MeleeWeapon>().internalCooldown);
         }
     }
 
@@ -97,12 +96,12 @@ public class EditorWindowTests
         using (GameSession game = new GameSession())
         {
             game.Run("key F7", "click WeaponItem_0");
-            float fit = Preview("Weapon_Sword").transform.localScale.x;
+            float fit = GameSession.Preview("Weapon_Sword").transform.localScale.x;
             // 2x on the log scale from 0.0001 to 1000000: (log10(2) + 4) / 10.
             Assert.Contains("WeaponScaleValue = 2", game.Run("slide WeaponScaleSlider 0.430103", "screen"));
-            Assert.Equal(fit * 2f, Preview("Weapon_Sword").transform.localScale.x, 3);
+            Assert.Equal(fit * 2f, GameSession.Preview("Weapon_Sword").transform.localScale.x, 3);
             Assert.Contains("WeaponScaleValue = 3", game.Run("type WeaponScaleValue 3x", "screen"));
-            Assert.Equal(fit * 3f, Preview("Weapon_Sword").transform.localScale.x, 3);
+            Assert.Equal(fit * 3f, GameSession.Preview("Weapon_Sword").transform.localScale.x, 3);
             Assert.Contains("WeaponScaleValue = 1000000", game.Run("type WeaponScaleValue 1e12", "screen"));
             Assert.Contains("EffectScaleValue = 0.5", game.Run("click TabFX", "type EffectScaleValue 0.5", "screen"));
         }
@@ -127,7 +126,7 @@ public class EditorWindowTests
             string screen = game.Run("type GripRotYInput 90", "type GripPosYInput 0.5", "screen");
             Assert.Contains("TransformRotationY = 90", screen);
             Assert.Contains("TransformPositionY = 0.5", screen);
-            Assert.Equal(90f, Preview("Weapon_Crossbow").transform.localEulerAngles.y, 2);
+            Assert.Equal(90f, GameSession.Preview("Weapon_Crossbow").transform.localEulerAngles.y, 2);
         }
     }
 

@@ -3,7 +3,6 @@ using Xunit;
 
 public class EffectsTests
 {
-    private static GameObject Preview(string source) { return GameObject.Find("WeaponEditorPreviewModel_" + source); }
     private static Transform Child(GameObject root, string name)
     {
         foreach (Transform t in root.GetComponentsInChildren<Transform>(true)) if (t.name == name) return t;
@@ -25,11 +24,11 @@ public class EffectsTests
             Assert.DoesNotContain("PrefabChoice_SmokeTrail", filtered);
 
             Assert.Contains("ReplacementEffectInput = HitSparks", game.Run("click PrefabChoice_HitSparks", "screen"));
-            Assert.Null(Child(Preview("Weapon_Crossbow"), "__WeaponEditor_EffectPrefab__HitSparks"));
+            Assert.Null(Child(GameSession.Preview("Weapon_Crossbow"), "__WeaponEditor_EffectPrefab__HitSparks"));
             Assert.Contains("EffectModeToggle: ALWAYS", game.Run("click EffectModeToggle", "screen"));
-            Assert.NotNull(Child(Preview("Weapon_Crossbow"), "__WeaponEditor_EffectPrefab__HitSparks"));
+            Assert.NotNull(Child(GameSession.Preview("Weapon_Crossbow"), "__WeaponEditor_EffectPrefab__HitSparks"));
             Assert.Contains("EffectModeToggle: HIT", game.Run("click EffectModeToggle", "screen"));
-            Assert.Null(Child(Preview("Weapon_Crossbow"), "__WeaponEditor_EffectPrefab__HitSparks"));
+            Assert.Null(Child(GameSession.Preview("Weapon_Crossbow"), "__WeaponEditor_EffectPrefab__HitSparks"));
         }
     }
 
@@ -65,7 +64,7 @@ public class EffectsTests
         {
             game.Run("key F7", "click WeaponItem_2", "click TabFX", "type ReplacementEffectInput Nope", "click EffectModeToggle");
             Assert.Contains("Hit FX not found in the catalog: Nope", game.Log);
-            Assert.Null(Child(Preview("Weapon_Crossbow"), "__WeaponEditor_EffectPrefab__Nope"));
+            Assert.Null(Child(GameSession.Preview("Weapon_Crossbow"), "__WeaponEditor_EffectPrefab__Nope"));
         }
     }
 
@@ -75,7 +74,7 @@ public class EffectsTests
         using (GameSession game = new GameSession())
         {
             Assert.Contains("DisableOriginalHitFxToggle: OLD HIT FX: OFF", game.Run("key F7", "click WeaponItem_2", "click TabFX", "click DisableOriginalHitFxToggle", "screen"));
-            RangeWeapon range = Preview("Weapon_Crossbow").GetComponent<RangeWeapon>();
+            RangeWeapon range = GameSession.Preview("Weapon_Crossbow").GetComponent<RangeWeapon>();
             Assert.Equal("WeaponEditorProjectile_Bolt", range.ObjectToSpawn.name);
             Assert.Null(range.ObjectToSpawn.GetComponent<ProjectileHit>().hitEffect);
             GameObject shared = ContentDatabase.Instance().LandfallContentDatabase.m_weapons[new DatabaseID(0, 3)].GetComponent<RangeWeapon>().ObjectToSpawn;
@@ -94,12 +93,12 @@ public class EffectsTests
             Assert.Contains("PrefabChoice_ShieldSkill", picker);
             Assert.DoesNotContain("Weapon_Cannon", picker);
             Assert.Contains("SkillEffectInput = FireballSkill", game.Run("click PrefabChoice_FireballSkill", "screen"));
-            Assert.NotNull(Child(Preview("Weapon_Crossbow").GetComponent<RangeWeapon>().ObjectToSpawn, "__WeaponEditor_ExplosionPrefab__FireballSkill"));
+            Assert.NotNull(Child(GameSession.Preview("Weapon_Crossbow").GetComponent<RangeWeapon>().ObjectToSpawn, "__WeaponEditor_ExplosionPrefab__FireballSkill"));
 
             Assert.Contains("OLD ABILITY: OFF", game.Run("click WeaponItem_3", "click TabSkill", "click DisableOriginalAbilityToggle", "screen"));
-            Assert.False(Preview("Weapon_Cannon").GetComponent<SpecialAbility>().enabled);
+            Assert.False(GameSession.Preview("Weapon_Cannon").GetComponent<SpecialAbility>().enabled);
             game.Run("click DisableOriginalAbilityToggle");
-            Assert.True(Preview("Weapon_Cannon").GetComponent<SpecialAbility>().enabled);
+            Assert.True(GameSession.Preview("Weapon_Cannon").GetComponent<SpecialAbility>().enabled);
         }
     }
 
@@ -114,9 +113,9 @@ public class EffectsTests
             string filtered = game.Run("type ProjectilePickerSearch cann", "screen");
             Assert.DoesNotContain("ProjectilePickerRow_0", filtered);
             Assert.Contains("ReplacementProjectileInput = CannonBall", game.Run("click ProjectilePickerRow_1", "screen"));
-            Assert.Equal("CannonBall", Preview("Weapon_Crossbow").GetComponent<RangeWeapon>().ObjectToSpawn.name);
+            Assert.Equal("CannonBall", GameSession.Preview("Weapon_Crossbow").GetComponent<RangeWeapon>().ObjectToSpawn.name);
             Assert.Contains("ReplacementProjectileInput = \n", game.Run("click ClearProjectileSelection", "screen"));
-            Assert.Equal("Bolt", Preview("Weapon_Crossbow").GetComponent<RangeWeapon>().ObjectToSpawn.name);
+            Assert.Equal("Bolt", GameSession.Preview("Weapon_Crossbow").GetComponent<RangeWeapon>().ObjectToSpawn.name);
         }
     }
 

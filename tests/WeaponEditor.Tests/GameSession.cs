@@ -51,6 +51,9 @@ public sealed class GameSession : IDisposable
         return Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
     }
 
+    /// <summary>The editor's preview copy of a game weapon.</summary>
+    public static UnityEngine.GameObject Preview(string source) { return UnityEngine.GameObject.Find("WeaponEditorPreviewModel_" + source); }
+
     /// <summary>A config file of Base64 JSON lines, decoded.</summary>
     public string Decoded(string fileName)
     {

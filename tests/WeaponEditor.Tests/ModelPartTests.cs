@@ -6,7 +6,6 @@ using Xunit;
 
 public class ModelPartTests
 {
-    private static GameObject Preview(string source) { return GameObject.Find("WeaponEditorPreviewModel_" + source); }
     private static List<Transform> Parts(GameObject root)
     {
         return root.transform.Cast<Transform>().Where(t => t.name.StartsWith("__WeaponEditorPart__")).ToList();
@@ -26,7 +25,7 @@ public class ModelPartTests
             Assert.Contains("Rescan found 8 mesh parts", game.Run("click ModelPartPickerRescan", "screen"));
 
             Assert.Contains("ExplorerRow_1:   └ LimbL", game.Run("click ModelPartChoice_0", "screen"));
-            Transform part = Parts(Preview("Weapon_Crossbow")).Single();
+            Transform part = Parts(GameSession.Preview("Weapon_Crossbow")).Single();
             Assert.True(part.GetComponent<MeshRenderer>().enabled);
             game.Run("click ExplorerRow_0", "click ExplorerRow_1", "type TransformPositionX 0.3", "type TransformRotationZ 45");
             Assert.Equal(0.3f, part.localPosition.x, 3);
@@ -34,10 +33,10 @@ public class ModelPartTests
             Assert.Contains("TransformPositionX = 0", game.Run("click TransformReset", "screen"));
 
             game.Run("click AddModelPart", "click ModelPartChoice_6");
-            Assert.Equal(2, Parts(Preview("Weapon_Crossbow")).Count);
+            Assert.Equal(2, Parts(GameSession.Preview("Weapon_Crossbow")).Count);
             Assert.Contains("Selected part: LimbL", game.Run("click NextModelPart", "screen"));
             game.Run("click TransformDeletePart");
-            Assert.Equal("Blade", Parts(Preview("Weapon_Crossbow")).Single().name.Split("|#|")[0].Substring("__WeaponEditorPart__".Length));
+            Assert.Equal("Blade", Parts(GameSession.Preview("Weapon_Crossbow")).Single().name.Split("|#|")[0].Substring("__WeaponEditorPart__".Length));
         }
     }
 
@@ -48,8 +47,8 @@ public class ModelPartTests
         {
             string output = game.Run("key F7", "click WeaponItem_2", "click AddModelPart", "click ModelPartChoice_0", "click ExplorerRow_0", "click TransformDeletePart");
             Assert.Contains("no button TransformDeletePart", output);
-            Assert.Single(Parts(Preview("Weapon_Crossbow")));
-            Assert.NotNull(Preview("Weapon_Crossbow"));
+            Assert.Single(Parts(GameSession.Preview("Weapon_Crossbow")));
+            Assert.NotNull(GameSession.Preview("Weapon_Crossbow"));
         }
     }
 
@@ -59,7 +58,7 @@ public class ModelPartTests
         using (GameSession game = new GameSession())
         {
             game.Run("key F7", "click WeaponItem_2", "click AddModelPart", "click ModelPartChoice_0", "type TransformScaleX 0", "type TransformScaleY 5000000");
-            Transform part = Parts(Preview("Weapon_Crossbow")).Single();
+            Transform part = Parts(GameSession.Preview("Weapon_Crossbow")).Single();
             Assert.Equal(1f, part.localScale.x);
             Assert.Equal(1000000f, part.localScale.y);
         }
@@ -73,7 +72,7 @@ public class ModelPartTests
             game.Run("key F7", "click WeaponItem_0");
             for (int i = 0; i < 80; i++) game.Run("click AddModelPart", "click ModelPartChoice_6");
             Assert.Contains("Part limit reached (80)", game.Run("click AddModelPart", "click ModelPartChoice_6", "screen"));
-            Assert.Equal(80, Parts(Preview("Weapon_Sword")).Count);
+            Assert.Equal(80, Parts(GameSession.Preview("Weapon_Sword")).Count);
         }
     }
 
@@ -98,7 +97,7 @@ public class ModelPartTests
         using (GameSession game = new GameSession())
         {
             game.Run("key F7", "click WeaponItem_2", "click AddModelPart", "click ModelPartChoice_0", "click ExplorerRow_1");
-            Transform part = Parts(Preview("Weapon_Crossbow")).Single();
+            Transform part = Parts(GameSession.Preview("Weapon_Crossbow")).Single();
             Assert.Contains("TransformPositionX = 0.", game.Run("drag Axis_X_Handle 40 0", "screen"));
             Assert.True(part.localPosition.x > 0.01f);
             Assert.Equal(0f, part.localPosition.y, 3);
@@ -133,13 +132,13 @@ public class ModelPartTests
             Assert.Contains("MaterialChoice_2: HammerHead  /  Iron  [0]", lab);
 
             game.Run("click MaterialChoice_0", "slide ColorBrightnessSlider 0.75", "click MaterialChoice_Palette_112");
-            Material wood = Preview("Weapon_Hammer").transform.Find("Shaft").GetComponent<Renderer>().sharedMaterials[0];
+            Material wood = GameSession.Preview("Weapon_Hammer").transform.Find("Shaft").GetComponent<Renderer>().sharedMaterials[0];
             Assert.Equal(new Color(0.2f * 3.1623f, 0f, 0f, 1f).r, wood.GetColor("_Color").r, 2);
             Assert.True(wood.IsKeywordEnabled("_EMISSION"));
             Assert.Equal(new Color(0.45f, 0.3f, 0.15f), ContentDatabase.Instance().LandfallContentDatabase.m_weapons[new DatabaseID(0, 2)].transform.Find("Shaft").GetComponent<Renderer>().sharedMaterials[0].color);
 
             game.Run("click ToggleSelectedRendererInvisible");
-            Assert.False(Preview("Weapon_Hammer").transform.Find("Shaft").GetComponent<Renderer>().enabled);
+            Assert.False(GameSession.Preview("Weapon_Hammer").transform.Find("Shaft").GetComponent<Renderer>().enabled);
             game.Run("click ColorPickerClose", "type SaveWeaponNameInput Ember", "click Save");
             Material saved = GameObject.Find("Ember").transform.Find("Shaft").GetComponent<Renderer>().sharedMaterials[0];
             Assert.Equal(0.2f * 3.1623f, saved.GetColor("_Color").r, 2);
@@ -154,7 +153,7 @@ public class ModelPartTests
         {
             string screen = game.Run("key F7", "click WeaponItem_1", "click TabColor", "click MaterialChoice_1", "click MaterialChoice_Palette_112", "screen");
             Assert.Contains("has no supported color property", screen);
-            Material runes = Preview("Weapon_Hammer").transform.Find("Shaft").GetComponent<Renderer>().sharedMaterials[1];
+            Material runes = GameSession.Preview("Weapon_Hammer").transform.Find("Shaft").GetComponent<Renderer>().sharedMaterials[1];
             Assert.False(runes.HasProperty("_Color"));
             Assert.Contains("\"partColors\":[]", game.Run("click ColorPickerClose", "key F7") + game.Decoded("WeaponEditorDrafts.txt"));
         }
