@@ -45,6 +45,9 @@ public class SavingTests
             game.Run("click WeaponItem_2", "type ProjectileDamageInput 300", "type SaveWeaponNameInput sniper", "click Save");
             Assert.Equal(1, SavedLines(game));
             Assert.Contains("shot: Bolt(Clone) damage=300", game.Run("battle Sniper"));
+            game.Run("click WeaponItem_3", "type ProjectileDamageInput 66", "type SaveWeaponNameInput Sniper", "click Save");
+            Assert.Contains("shot: CannonBall(Clone) damage=66", game.Run("battle Sniper"));
+            Assert.Equal(5, ContentDatabase.Instance().LandfallContentDatabase.m_weapons.Count);
         }
     }
 
