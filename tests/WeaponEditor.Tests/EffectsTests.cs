@@ -25,7 +25,9 @@ public class EffectsTests
 
             Assert.Contains("ReplacementEffectInput = HitSparks", game.Run("click PrefabChoice_HitSparks", "screen"));
             Assert.Null(Child(GameSession.Preview("Weapon_Crossbow"), "__WeaponEditor_EffectPrefab__HitSparks"));
-            Assert.Contains("EffectModeToggle: ALWAYS", game.Run("click EffectModeToggle", "screen"));
+            string always = game.Run("click EffectModeToggle", "screen");
+            Assert.Contains("EffectModeToggle: ALWAYS", always);
+            Assert.Contains("view WeaponPreviewImage: __WeaponEditor_EffectPrefab__HitSparks", always);
             Assert.NotNull(Child(GameSession.Preview("Weapon_Crossbow"), "__WeaponEditor_EffectPrefab__HitSparks"));
             Assert.Contains("EffectModeToggle: HIT", game.Run("click EffectModeToggle", "screen"));
             Assert.Null(Child(GameSession.Preview("Weapon_Crossbow"), "__WeaponEditor_EffectPrefab__HitSparks"));
