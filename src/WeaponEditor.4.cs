@@ -214,14 +214,15 @@ public partial class WeaponEditor : BaseUnityPlugin
     private void ApplyModelPartsToObject(UnityEngine.GameObject root, List<WeaponEditorModelPart> parts)
     {
         if (root == null) return;
-        // The loop walks backwards by index because Destroy is deferred. The child count stays the
-        // same during this frame, and the pass never touches an index it has already handled.
+        // The loop walks backwards by index, so unparenting a child never shifts an index it has
+        // yet to handle. A part is unparented before Destroy, which takes effect only at the end of
+        // the frame, so the hierarchy no longer lists it.
         for (int i = root.transform.childCount - 1; i >= 0; i--)
         {
             UnityEngine.Transform child = root.transform.GetChild(i);
             // Only children carrying the editor prefix are removed, so the weapon's own children
             // survive a reapply.
-            if (child != null && child.name.StartsWith("__WeaponEditorPart__", StringComparison.Ordinal)) UnityEngine.Object.Destroy(child.gameObject);
+            if (child != null && child.name.StartsWith("__WeaponEditorPart__", StringComparison.Ordinal)) { child.SetParent(null, false); UnityEngine.Object.Destroy(child.gameObject); }
         }
         // Old parts are cleared before the empty check, so passing null or an empty list removes
         // every added part.

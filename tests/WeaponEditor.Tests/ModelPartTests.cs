@@ -25,6 +25,7 @@ public class ModelPartTests
             Assert.Contains("Rescan found 8 mesh parts", game.Run("click ModelPartPickerRescan", "screen"));
 
             Assert.Contains("ExplorerRow_1:   └ LimbL", game.Run("click ModelPartChoice_0", "screen"));
+            Assert.Equal(1, GameSession.Count(game.Run("click ApplyProperties", "screen"), "└ LimbL"));
             Transform part = Parts(GameSession.Preview("Weapon_Crossbow")).Single();
             Assert.True(part.GetComponent<MeshRenderer>().enabled);
             game.Run("click ExplorerRow_0", "click ExplorerRow_1", "type TransformPositionX 0.3", "type TransformRotationZ 45");
