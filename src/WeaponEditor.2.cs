@@ -575,8 +575,8 @@ public partial class WeaponEditor : BaseUnityPlugin
             ToggleParticleInvisibleMode, new Color(0.20f, 0.24f, 0.29f, 1f), Color.white);
 
         Color parsed;
-        // A missing field or unparsable hex text starts the palette at white.
-        if (!TryParseHexColor(effectColorHexInput != null ? effectColorHexInput.text : "FFFFFF", out parsed)) parsed = Color.white;
+        // A missing field or unparsable hex text starts the palette at the last accepted colour.
+        if (!TryParseHexColor(effectColorHexInput != null ? effectColorHexInput.text : "FFFFFF", out parsed)) parsed = selectedEffectBaseColor;
         selectedEffectBaseColor = parsed;
         // Restores the slider from the stored brightness rather than resetting it.
         if (effectBrightnessSlider != null) effectBrightnessSlider.value = BrightnessToSliderValue(selectedEffectBrightness);

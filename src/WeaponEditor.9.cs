@@ -72,6 +72,8 @@ public partial class WeaponEditor : BaseUnityPlugin
         if (replacementExplosionInput != null) replacementExplosionInput.text = settings.replacementExplosionName ?? string.Empty;
         if (replacementProjectileInput != null) replacementProjectileInput.text = settings.replacementProjectileName ?? string.Empty;
         if (effectColorHexInput != null) effectColorHexInput.text = NormalizeHexColor(settings.effectColorHex);
+        Color effectColor;
+        selectedEffectBaseColor = TryParseHexColor(settings.effectColorHex, out effectColor) ? effectColor : Color.white;
         selectedEffectBrightness = NormalizeColorBrightness(settings.effectColorBrightness);
         Color projectileColor;
         selectedProjectileBaseColor = TryParseHexColor(settings.projectileColorHex, out projectileColor) ? projectileColor : Color.white;
@@ -219,7 +221,8 @@ public partial class WeaponEditor : BaseUnityPlugin
         settings.projectileSize = Mathf.Clamp(ReadInputFloat(projectileSizeInput, 1f, 0.1f, 10f), 0.1f, 10f);
         settings.replacementEffectName = replacementEffectInput != null ? replacementEffectInput.text.Trim() : string.Empty;
         settings.replacementExplosionName = replacementExplosionInput != null ? replacementExplosionInput.text.Trim() : string.Empty;
-        settings.effectColorHex = NormalizeHexColor(effectColorHexInput != null ? effectColorHexInput.text : "FFFFFF");
+        // The FX colour is the last one accepted, so hex text that does not parse changes nothing.
+        settings.effectColorHex = ColorToHex(selectedEffectBaseColor);
         settings.effectColorBrightness = NormalizeColorBrightness(selectedEffectBrightness);
         settings.applyEffectColor = applyEffectColor;
         settings.effectModeAlways = effectModeAlways;

@@ -56,6 +56,9 @@ public class EffectsTests
             string screen = game.Run("key F7", "click WeaponItem_2", "click TabFX", "type EffectColorHexInput zz", "screen");
             Assert.Contains("EffectTintToggle: OFF", screen);
             Assert.Contains("EffectColorHexInput = zz", screen);
+            game.Run("type EffectColorHexInput ff0000", "type EffectColorHexInput ZZZ", "type SaveWeaponNameInput Red", "click Save");
+            Assert.Contains("\"effectColorHex\":\"FF0000\"", game.Decoded("WeaponEditorSavedWeapons.txt"));
+            Assert.Contains("EffectColorHexPreview: #FF0000", game.Run("click EffectColorPickerButton", "screen"));
         }
     }
 
