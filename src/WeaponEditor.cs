@@ -327,6 +327,9 @@ public partial class WeaponEditor : BaseUnityPlugin
                 projectileSettings.applyProjectileSettings = true;
                 Instance.ApplyProjectileSettingsToSpawnedObject(spawned, projectileSettings);
             }
+            // The projectile's own tint and invisible flags are applied before the shot FX is
+            // attached, so they never recolour or hide that FX.
+            Instance.ApplyProjectileAppearanceToSpawnedObject(spawned, marker);
             // In "always" effect mode the FX is not attached here. It is attached per shot only
             // when that mode is off and an effect name is set.
             if (!marker.effectModeAlways && !string.IsNullOrEmpty(marker.replacementEffectName))
@@ -335,7 +338,6 @@ public partial class WeaponEditor : BaseUnityPlugin
             // default size never rescales the shot.
             float customSize = Mathf.Clamp(marker.projectileSize, 0.1f, 10f);
             if (Mathf.Abs(customSize - 1f) > 0.001f) spawned.transform.localScale *= customSize;
-            Instance.ApplyProjectileAppearanceToSpawnedObject(spawned, marker);
 
             // Clamps the count to 1..20 and subtracts the shot already spawned, so a stored count
             // of 5 adds 4 clones and a count of 0 or less adds none.

@@ -136,7 +136,7 @@ public class EffectsTests
                 "type SaveWeaponNameInput Zap", "click Save");
             string battle = game.Run("battle Zap");
             Assert.Equal(3, GameSession.Count(battle, "shot: Bolt(Clone)"));
-            Assert.Equal(3, GameSession.Count(battle, "damage=300 gravity=1 drag=0 speed=90 range=150 scale=2 color=330000 renderers=0/3 fx=__WeaponEditor_ShotFX__HitSparks"));
+            Assert.Equal(3, GameSession.Count(battle, "damage=300 gravity=1 drag=0 speed=90 range=150 scale=2 color=330000 renderers=1/3 fx=__WeaponEditor_ShotFX__HitSparks"));
             Assert.Contains("shot: Bolt(Clone) damage=45 gravity=5 drag=0.1 speed=40 range=80 scale=1 color=B2B8BF renderers=2/2 fx=-", game.Run("battle Crossbow"));
         }
     }
