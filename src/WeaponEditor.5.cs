@@ -213,10 +213,10 @@ public partial class WeaponEditor : BaseUnityPlugin
     private void RefreshTransformExplorer()
     {
         if(transformExplorerContent==null)return;
-        // Children are destroyed from the end backward; Destroy takes effect at the end of the
-        // frame, so the row names built from the button count below can repeat names still present
-        // this frame.
-        for(int i=transformExplorerContent.childCount-1;i>=0;i--)Destroy(transformExplorerContent.GetChild(i).gameObject);
+        // Children are destroyed from the end backward. Destroy takes effect at the end of the
+        // frame, so each old row is unparented first; otherwise Find below would return the old
+        // row that has the same name as the new one.
+        for(int i=transformExplorerContent.childCount-1;i>=0;i--){Transform old=transformExplorerContent.GetChild(i);old.SetParent(null,false);Destroy(old.gameObject);}
         transformExplorerButtons.Clear();
         // With no preview weapon, only a placeholder label is shown, and the inspector is synced
         // so it falls back to zeros and a scale of one.
