@@ -187,10 +187,10 @@ public partial class WeaponEditor : BaseUnityPlugin
     {
         float hue = effectHueSlider != null ? effectHueSlider.value : 0f;
         float saturation = effectSaturationSlider != null ? effectSaturationSlider.value : 1f;
-        // Here the brightness slider value, 0 to 1, is read directly as the HSV value, not
-        // converted through SliderValueToBrightness.
-        float brightness = effectBrightnessSlider != null ? effectBrightnessSlider.value : 1f;
-        Color color = Color.HSVToRGB(hue, saturation, brightness);
+        // The HSV value is kept from the current base colour (its largest channel); the
+        // brightness multiplier is applied separately, by the preview and when saved.
+        float value = Mathf.Max(selectedEffectBaseColor.r, selectedEffectBaseColor.g, selectedEffectBaseColor.b);
+        Color color = Color.HSVToRGB(hue, saturation, value);
         UpdateEffectColorPickerPreview(color);
     }
 
