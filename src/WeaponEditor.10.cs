@@ -415,7 +415,7 @@ public partial class WeaponEditor : BaseUnityPlugin
         text.text = value;
         text.font = Resources.GetBuiltinResource<Font>("Arial.ttf");
         text.fontSize = fontSize;
-        text.color = Color.white;
+        text.color = color;
         text.alignment = alignment;
         text.horizontalOverflow = HorizontalWrapMode.Wrap;
         text.verticalOverflow = VerticalWrapMode.Overflow;

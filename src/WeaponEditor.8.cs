@@ -135,9 +135,14 @@ public partial class WeaponEditor : BaseUnityPlugin
         }
 
         // Children are destroyed from the last index down. Destroy is deferred to the end of the
-        // frame, so the old rows still count toward childCount during this call.
+        // frame, so each old row is unparented first and the highlight's child indexes match the
+        // new rows.
         for (int i = colorPickerPartsContent.childCount - 1; i >= 0; i--)
-            Destroy(colorPickerPartsContent.GetChild(i).gameObject);
+        {
+            Transform old = colorPickerPartsContent.GetChild(i);
+            old.SetParent(null, false);
+            Destroy(old.gameObject);
+        }
 
         if (previewModel == null)
         {
@@ -299,9 +304,9 @@ public partial class WeaponEditor : BaseUnityPlugin
         UpdateColorBrightnessValueLabel();
         RefreshColorPaletteHighlight();
         Color displayed = MultiplyColorBrightness(selectedBaseColor, selectedColorBrightness);
-        // Re-applies the colour so that a saved brightness also restores its emission glow on the
-        // preview.
-        if (!string.IsNullOrEmpty(choice.colorProperty) && choice.materialIndex >= 0) SetRendererMaterialColorWithGlow(choice.renderer, choice.materialIndex, choice.colorProperty, selectedBaseColor, selectedColorBrightness);
+        // Re-applies a saved colour so that its brightness also restores its emission glow on the
+        // preview. A slot with no saved colour keeps its material, glow included.
+        if (saved != null && !string.IsNullOrEmpty(choice.colorProperty) && choice.materialIndex >= 0) SetRendererMaterialColorWithGlow(choice.renderer, choice.materialIndex, choice.colorProperty, selectedBaseColor, selectedColorBrightness);
         UpdatePickerSwatch(displayed);
         if (colorPickerHexText != null) colorPickerHexText.text = "#" + ColorToHex(selectedBaseColor);
         RefreshColorPartButtonHighlight();

@@ -185,6 +185,8 @@ public partial class WeaponEditor : BaseUnityPlugin
 
     private void DestroyModelPartGizmo()
     {
+        // The handle materials are made by PaintGizmoObject, so they go with the gizmo.
+        if (modelPartGizmoRoot != null) foreach (Renderer handle in modelPartGizmoRoot.GetComponentsInChildren<Renderer>(true)) Destroy(handle.sharedMaterial);
         if (modelPartGizmoRoot != null) Destroy(modelPartGizmoRoot);
         modelPartGizmoRoot = null;
         // Clearing the collider map together with the objects ensures that a raycast cannot match
