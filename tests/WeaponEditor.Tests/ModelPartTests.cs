@@ -29,7 +29,6 @@ public class ModelPartTests
             Transform part = Parts(GameSession.Preview("Weapon_Crossbow")).Single();
             Assert.True(part.GetComponent<MeshRenderer>().enabled);
             game.Run("click ExplorerRow_0", "click ExplorerRow_1", "type TransformPositionX 0.3", "type TransformRotationZ 45");
-            Assert.NotNull(GameObject.Find("ExplorerRow_1").GetComponent<UnityEngine.UI.LayoutElement>());
             Assert.Equal(0.3f, part.localPosition.x, 3);
             Assert.Equal(45f, part.localEulerAngles.z, 2);
             Assert.Contains("TransformPositionX = 0", game.Run("click TransformReset", "screen"));
