@@ -288,7 +288,7 @@ public partial class WeaponEditor : BaseUnityPlugin
         return current;
     }
 
-    private IEnumerator ScanPrefabPickerRoot(Transform root, bool showExplosionPrefabs, string query, bool rootIntentedForExplosion, HashSet<string> seen)
+    private IEnumerator ScanPrefabPickerRoot(Transform root, bool showExplosionPrefabs, string query, bool rootIntendedForExplosion, HashSet<string> seen)
     {
         prefabPickerRowCount = 0;
         int walked = 0;
@@ -298,7 +298,7 @@ public partial class WeaponEditor : BaseUnityPlugin
             GameObject candidate = t.gameObject;
             bool skill = IsSkillPrefab(candidate);
             bool counts = showExplosionPrefabs
-                ? skill || (rootIntentedForExplosion && GetComponentByTypeName(candidate, "Explosion") != null)
+                ? skill || (rootIntendedForExplosion && GetComponentByTypeName(candidate, "Explosion") != null)
                 : !skill && HasVisualEffect(candidate);
             if (counts && MatchesPrefabPickerQuery(candidate, query) && seen.Add(BuildStableTransformPath(t))) prefabPickerCandidates.Add(candidate);
             if (++walked % 50 == 0) yield return null;

@@ -137,7 +137,7 @@ public partial class WeaponEditor : BaseUnityPlugin
         });
 
         // Stored so UpdateScaleValueLabels can refresh this field without searching the canvas.
-        if (key == "WeaponScale") weaponScaleValueText = valueInput; else effectScaleValueText = valueInput;
+        if (key == "WeaponScale") weaponScaleValueInput = valueInput; else effectScaleValueInput = valueInput;
         return slider;
     }
 
@@ -145,24 +145,24 @@ public partial class WeaponEditor : BaseUnityPlugin
     {
         // Re-resolves a field that was not kept. Find only looks at direct children of the canvas,
         // so a field nested deeper stays unresolved.
-        if (weaponScaleValueText == null && editorCanvas != null)
+        if (weaponScaleValueInput == null && editorCanvas != null)
         {
             Transform candidate = editorCanvas.transform.Find("WeaponScaleValue");
-            if (candidate != null) weaponScaleValueText = candidate.GetComponent<InputField>();
+            if (candidate != null) weaponScaleValueInput = candidate.GetComponent<InputField>();
         }
 
-        if (effectScaleValueText == null && editorCanvas != null)
+        if (effectScaleValueInput == null && editorCanvas != null)
         {
             Transform candidate = editorCanvas.transform.Find("EffectScaleValue");
-            if (candidate != null) effectScaleValueText = candidate.GetComponent<InputField>();
+            if (candidate != null) effectScaleValueInput = candidate.GetComponent<InputField>();
         }
 
         // A focused field is left alone so a value being typed is not overwritten. "0.####" keeps
         // at most four decimals: 1.23456 shows as "1.2346" and 2 as "2".
-        if (weaponScaleValueText != null && !weaponScaleValueText.isFocused)
-            weaponScaleValueText.SetTextWithoutNotify(ClampUserScale(customWeaponScale).ToString("0.####", System.Globalization.CultureInfo.InvariantCulture));
-        if (effectScaleValueText != null && !effectScaleValueText.isFocused)
-            effectScaleValueText.SetTextWithoutNotify(ClampUserScale(customEffectScale).ToString("0.####", System.Globalization.CultureInfo.InvariantCulture));
+        if (weaponScaleValueInput != null && !weaponScaleValueInput.isFocused)
+            weaponScaleValueInput.SetTextWithoutNotify(ClampUserScale(customWeaponScale).ToString("0.####", System.Globalization.CultureInfo.InvariantCulture));
+        if (effectScaleValueInput != null && !effectScaleValueInput.isFocused)
+            effectScaleValueInput.SetTextWithoutNotify(ClampUserScale(customEffectScale).ToString("0.####", System.Globalization.CultureInfo.InvariantCulture));
     }
 
     private float ClampUserScale(float value)

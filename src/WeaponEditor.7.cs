@@ -63,7 +63,7 @@ public partial class WeaponEditor : BaseUnityPlugin
 
         Transform imagesRoot = FindChildRecursive(imagesPath);
         if (imagesRoot != null)
-            yield return ScanPrefabPickerRoot(imagesRoot, showExplosionPrefabs, normalizedQuery, rootIntentedForExplosion: showExplosionPrefabs, seen);
+            yield return ScanPrefabPickerRoot(imagesRoot, showExplosionPrefabs, normalizedQuery, rootIntendedForExplosion: showExplosionPrefabs, seen);
 
         // The prefab path list is scanned only while fewer than 500 candidates exist, and it stops
         // once the overall cap of 1000 is reached.
@@ -74,7 +74,7 @@ public partial class WeaponEditor : BaseUnityPlugin
             {
                 Transform prefabRoot = FindChildRecursive(prefabPath);
                 if (prefabRoot != null)
-                   yield return ScanPrefabPickerRoot(prefabRoot, showExplosionPrefabs, normalizedQuery, rootIntentedForExplosion: showExplosionPrefabs, seen);
+                   yield return ScanPrefabPickerRoot(prefabRoot, showExplosionPrefabs, normalizedQuery, rootIntendedForExplosion: showExplosionPrefabs, seen);
                 if (prefabPickerCandidates.Count >= 1000)
                     break;
             }
@@ -110,7 +110,7 @@ public partial class WeaponEditor : BaseUnityPlugin
             if (prefabPickerCandidates.Count >= 1000)
                 break;
 
-            yield return ScanPrefabPickerRoot(prefab.transform, showExplosionPrefabs, normalizedQuery, rootIntentedForExplosion: showExplosionPrefabs, seen);
+            yield return ScanPrefabPickerRoot(prefab.transform, showExplosionPrefabs, normalizedQuery, rootIntendedForExplosion: showExplosionPrefabs, seen);
             if (prefabPickerCandidates.Count >= 1000)
                 break;
         }
@@ -572,10 +572,10 @@ public partial class WeaponEditor : BaseUnityPlugin
         // the current preview model.
         if (selectedColorPartIndex >= 0 && selectedColorPartIndex < colorPartChoices.Count)
         {
-            ColorPartChoice wc = colorPartChoices[selectedColorPartIndex];
-            if (wc != null && wc.renderer != null && wc.renderer.transform != null && wc.renderer.transform.IsChildOf(previewModel.transform))
+            ColorPartChoice choice = colorPartChoices[selectedColorPartIndex];
+            if (choice != null && choice.renderer != null && choice.renderer.transform != null && choice.renderer.transform.IsChildOf(previewModel.transform))
             {
-                path = wc.rendererPath ?? string.Empty;
+                path = choice.rendererPath ?? string.Empty;
                 return true;
             }
         }
@@ -698,9 +698,9 @@ public partial class WeaponEditor : BaseUnityPlugin
         List<WeaponEditorPartVisibility> sorted = ClonePartVisibilities(states);
         sorted.Sort(delegate (WeaponEditorPartVisibility a, WeaponEditorPartVisibility b)
         {
-            int ad = string.IsNullOrEmpty(a.rendererPath) ? 0 : a.rendererPath.Split('/').Length;
-            int bd = string.IsNullOrEmpty(b.rendererPath) ? 0 : b.rendererPath.Split('/').Length;
-            return ad.CompareTo(bd);
+            int aDepth = string.IsNullOrEmpty(a.rendererPath) ? 0 : a.rendererPath.Split('/').Length;
+            int bDepth = string.IsNullOrEmpty(b.rendererPath) ? 0 : b.rendererPath.Split('/').Length;
+            return aDepth.CompareTo(bDepth);
         });
         foreach (WeaponEditorPartVisibility state in sorted) ApplyOnePartVisibility(root, state);
     }

@@ -106,8 +106,8 @@ public partial class WeaponEditor : BaseUnityPlugin
     private bool projectileCatalogScanned;
     private Slider weaponScaleSlider;
     private Slider effectScaleSlider;
-    private InputField weaponScaleValueText;
-    private InputField effectScaleValueText;
+    private InputField weaponScaleValueInput;
+    private InputField effectScaleValueInput;
     private bool updatingScaleControls;
     private GameObject prefabPickerBackdrop;
     private Transform prefabPickerContent;
