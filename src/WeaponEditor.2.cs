@@ -597,7 +597,7 @@ public partial class WeaponEditor : BaseUnityPlugin
         {
             // Grey runs over 16 columns from white at column 0 to black at column 15. Column 5
             // gives 1 - 5/15 ≈ 0.667.
-            float gray = 1f - (col / (float)15);
+            float gray = 1f - col / 15f;
             return new Color(gray, gray, gray, 1f);
         }
 

@@ -276,7 +276,7 @@ public partial class WeaponEditor : BaseUnityPlugin
         selectedTransformTarget=target;
         // Only prefixed transforms count as model parts; choosing the weapon root clears the part
         // selection and removes the gizmo.
-        selectedModelPartTransform=target!=null&&target.name.StartsWith("__WeaponEditorPart__",StringComparison.Ordinal)?target:null;
+        selectedModelPartTransform=target.name.StartsWith("__WeaponEditorPart__",StringComparison.Ordinal)?target:null;
         UpdateTransformDeleteButtonState();
         if(selectedModelPartTransform!=null)RebuildModelPartGizmo(); else DestroyModelPartGizmo();
         RefreshTransformExplorer();

@@ -84,7 +84,7 @@ public partial class WeaponEditor : BaseUnityPlugin
         for (int i = 0; i < allObject.Length; i++)
         {
             GameObject prefab = allObject[i];
-            if (prefab == null || !prefab.activeInHierarchy == false)
+            if (prefab == null || prefab.activeInHierarchy)
                 continue;
             // Weapons are in neither list, as in ScanPrefabCatalogs.
             if (GetComponentByTypeNameInChildren(prefab, "WeaponItem") != null)

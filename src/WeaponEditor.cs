@@ -275,8 +275,8 @@ public partial class WeaponEditor : BaseUnityPlugin
         if (self == null) return false;
         try
         {
-            Type rangeWeaponType = Instance != null ? Instance.FindType("RangeWeapon") : null;
-            Type handlerType = Instance != null ? Instance.FindType("WeaponHandler") : null;
+            Type rangeWeaponType = Instance.FindType("RangeWeapon");
+            Type handlerType = Instance.FindType("WeaponHandler");
             if (rangeWeaponType == null || handlerType == null) return false;
             if (self.GetComponent(rangeWeaponType) == null) return false;
             Transform root = self.transform.root;
