@@ -36,7 +36,7 @@ public partial class WeaponEditor : BaseUnityPlugin
   }
 
   // Caps the rows built at 2000. The matches beyond that are counted only for the hint text.
-  int shown = Math.Min(matches.Count, 2000);
+  int shown = Math.Min(matches.Count, MaxVisiblePrefabRows);
   for (int row = 0; row < shown; row++)
   {
    // The loop variable is copied into a local inside the body so each click handler keeps its own
@@ -145,7 +145,7 @@ public partial class WeaponEditor : BaseUnityPlugin
    matchNames.Add(displayName);
   }
 
-  int shown = Math.Min(matches.Count, 2000);
+  int shown = Math.Min(matches.Count, MaxVisibleWeaponRows);
   for (int row = 0; row < shown; row++)
   {
    int index = matches[row];

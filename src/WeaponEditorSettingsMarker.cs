@@ -99,7 +99,7 @@ public class WeaponEditorSettingsMarker : MonoBehaviour
         damage = ReadFloat(type, source, "damage", damage);
         cooldown = ReadFloat(type, source, "cooldown", cooldown);
 
-        // 旧 JSON 没有 meleeForce / overrideMeleeForce 时保持上面的字段默认值不变。
+        // Older JSON without meleeForce / overrideMeleeForce keeps the field defaults above.
         meleeForce = ReadFloat(type, source, "meleeForce", meleeForce);
         FieldInfo overrideMeleeForceField = type.GetField("overrideMeleeForce", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         if (overrideMeleeForceField != null)
